@@ -342,7 +342,7 @@ namespace TalnoTec
         /// il record e' considerato propagato.</summary>
         private async Task<bool> IsPropagatedAsync(string expectedIp)
         {
-            string fqdn = configHostname + ".ddns-service.example";
+            string fqdn = configHostname + EvvaNexApiClient.DomainSuffix;
 
             Task<DnsLookupResult> google = apiClient.ResolveViaDohAsync("https://dns.google/resolve", fqdn);
             Task<DnsLookupResult> cloudflare = apiClient.ResolveViaDohAsync("https://cloudflare-dns.com/dns-query", fqdn);
@@ -563,7 +563,7 @@ namespace TalnoTec
 
             string stateText = string.IsNullOrEmpty(configHostname)
                 ? "TalnoTec - " + syncStatusText
-                : configHostname + ".ddns-service.example - " + syncStatusText;
+                : configHostname + EvvaNexApiClient.DomainSuffix + " - " + syncStatusText;
             trayIcon.Text = TruncateForTray(stateText);
         }
 
