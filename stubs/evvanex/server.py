@@ -116,7 +116,7 @@ class Handler(BaseHTTPRequestHandler):
             return self.reply(201, summary(host))
         if method == "PUT" and path.startswith("/desktop/hosts/"):
             name = unquote(path[len("/desktop/hosts/"):])
-            host = next((h for h in account["hosts"] if h["name"] == name), None)
+            host = next((h for h in account["hosts"] if h["name"] == name.lower()), None)
             if host is None:
                 return self.reply(404, {"Error": "Host non trovato"})
             try:
