@@ -93,9 +93,9 @@ namespace TalnoTec.Tests
         public async Task UpdateHostIp_PutsJsonToEscapedPathWithApiKey()
         {
             var handler = new RecordingHandler(HttpStatusCode.OK, "{}");
-            Assert.True(await Client(handler).UpdateHostIpAsync("k1", "a b", "1.2.3.4"));
+            Assert.True(await Client(handler).UpdateHostIpAsync("k1", "a#b", "1.2.3.4"));
             Assert.Equal("PUT", handler.Request.Method.Method);
-            Assert.Equal("/desktop/hosts/a%20b", handler.Request.RequestUri.AbsolutePath);
+            Assert.Equal("https://api.evvanex.it/desktop/hosts/a%23b", handler.Request.RequestUri.AbsoluteUri);
             Assert.Equal("k1", string.Join("", handler.Request.Headers.GetValues("X-Api-Key")));
             Assert.Equal("{\"ip_address\":\"1.2.3.4\"}", handler.RequestBody);
 
