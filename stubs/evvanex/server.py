@@ -79,10 +79,8 @@ class Handler(BaseHTTPRequestHandler):
 
     def doh(self, name, rtype):
         record = host_by_fqdn(name)
-        if record is None:
-            return self.reply(200, {"Status": 3, "Question": [{"name": name, "type": 1}]})
-        answer = {"Status": 0, "Question": [{"name": name, "type": 1}]}
-        if record["ip"] and rtype.upper() in ("A", "1"):
+        answer = {"Status": 3 if record is None else 0, "Question": [{"name": name, "type": 1}]}
+        if record is not None and record["ip"] and rtype.upper() in ("A", "1"):
             answer["Answer"] = [{"name": name.rstrip(".") + ".", "type": 1, "TTL": 60, "data": record["ip"]}]
         self.reply(200, answer)
 
@@ -139,12 +137,11 @@ class Handler(BaseHTTPRequestHandler):
 
 def main():
     cert_dir = sys.argv[1] if len(sys.argv) > 1 else os.path.join(HERE, "certs")
-    port = int(os.environ.get("EVVANEX_STUB_PORT", "443"))
-    server = ThreadingHTTPServer(("127.0.0.1", port), Handler)
+    server = ThreadingHTTPServer(("127.0.0.1", 443), Handler)
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     context.load_cert_chain(os.path.join(cert_dir, "server.pem"), os.path.join(cert_dir, "server.key"))
     server.socket = context.wrap_socket(server.socket, server_side=True)
-    print("EvvaNex stand-in on https://127.0.0.1:%d" % port, flush=True)
+    print("EvvaNex stand-in on https://127.0.0.1:443", flush=True)
     server.serve_forever()
 
 
