@@ -563,14 +563,15 @@ namespace TalnoTec
         }
 
         /// <summary>
-        /// Both buttons are disabled while a request is running, which stops a second submit and
-        /// stops the dialog closing mid-call. The finally block turns them back on even when the
-        /// call fails.
+        /// Both buttons and the Disconnect link are disabled while a request is running, which
+        /// stops a second submit, stops the dialog closing mid-call and keeps the key from being
+        /// cleared under it. The finally block turns them back on even when the call fails.
         /// </summary>
         private async void OnPrimaryButtonClicked(object sender, EventArgs e)
         {
             primaryButton.Enabled = false;
             cancelButton.Enabled = false;
+            changeAccountLink.Enabled = false;
             try
             {
                 if (mode == Mode.Login)
@@ -582,6 +583,7 @@ namespace TalnoTec
             {
                 primaryButton.Enabled = true;
                 cancelButton.Enabled = true;
+                changeAccountLink.Enabled = true;
             }
         }
 

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -141,7 +142,11 @@ namespace TalnoTec
             LoadCache();
             StartSyncTimer();
 
-            await DoSyncAsync(force: false);
+            if (!isSyncing)
+            {
+                isSyncing = true;
+                try { await DoSyncAsync(force: false); } finally { isSyncing = false; }
+            }
             await CheckForUpdatesAsync(manual: false);
         }
 
@@ -271,8 +276,8 @@ namespace TalnoTec
 
         private async void OnSyncNowClicked(object sender, EventArgs e)
         {
-            // The flag prevents a manual sync, a timer tick and a post-settings sync from
-            // overlapping; a request arriving while one is running is dropped, not queued.
+            // The flag prevents a manual sync, a timer tick, the startup sync and a post-settings
+            // sync from overlapping; a request arriving while one is running is dropped, not queued.
             if (isSyncing)
             {
                 return;
@@ -634,11 +639,16 @@ namespace TalnoTec
 
                 IntPtr hIcon = framed.GetHicon();
                 // The icon is cloned from the HICON made from the bitmap, so the returned Icon
-                // does not depend on the bitmap that is disposed when the using block ends.
+                // does not depend on the bitmap that is disposed when the using block ends, and
+                // the HICON itself can be destroyed (on Windows only: Mono has no DestroyIcon).
                 Icon result = (Icon)Icon.FromHandle(hIcon).Clone();
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT) DestroyIcon(hIcon);
                 return result;
             }
         }
+
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
 
         private void OnExit(object sender, EventArgs e)
         {
@@ -657,6 +667,7 @@ namespace TalnoTec
             trayIcon.Visible = false;
             trayIcon.Dispose();
             if (greenIcon != null) greenIcon.Dispose();
+            if (yellowIcon != null) yellowIcon.Dispose();
             if (redIcon != null) redIcon.Dispose();
             Application.Exit();
         }
