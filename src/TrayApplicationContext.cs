@@ -91,7 +91,7 @@ namespace TalnoTec
             // A 10 second limit keeps each sync cycle and each resolver lookup from blocking the
             // tray for long when the network is unreachable.
             httpClient.Timeout = TimeSpan.FromSeconds(10);
-            httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("TalnoTec/1.1.8.0");
+            httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("TalnoTec/" + AppInfo.Version);
 
             apiClient = new EvvaNexApiClient(httpClient);
 
@@ -349,8 +349,8 @@ namespace TalnoTec
         {
             string fqdn = configHostname + EvvaNexApiClient.DomainSuffix;
 
-            Task<DnsLookupResult> google = apiClient.ResolveViaDohAsync("https://dns.google/resolve", fqdn);
-            Task<DnsLookupResult> cloudflare = apiClient.ResolveViaDohAsync("https://cloudflare-dns.com/dns-query", fqdn);
+            Task<DnsLookupResult> google = apiClient.ResolveViaDohAsync(EvvaNexApiClient.GoogleDoh, fqdn);
+            Task<DnsLookupResult> cloudflare = apiClient.ResolveViaDohAsync(EvvaNexApiClient.CloudflareDoh, fqdn);
             Task<DnsLookupResult> primary = apiClient.ResolveViaPrimaryAsync(fqdn);
 
             // The three lookups run concurrently and are all awaited before any result is read, so
