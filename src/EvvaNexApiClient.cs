@@ -68,9 +68,7 @@ namespace TalnoTec
             // update info" from "server unreachable".
             try
             {
-                // This URL is a literal rather than ApiBaseUrl plus a path, so changing ApiBaseUrl
-                // does not move the version check.
-                string body = await http.GetStringAsync("https://api.evvanex.it/desktop/version");
+                string body = await http.GetStringAsync(ApiBaseUrl + "/desktop/version");
                 Dictionary<string, object> d = ParseObject(body);
                 if (d == null || !d.ContainsKey("version")) return null;
                 Version v;
@@ -248,8 +246,7 @@ namespace TalnoTec
                 // when the caller passes an already validated IPv4 string such as the one
                 // GetPublicIpAsync returns.
                 string payload = "{\"ip_address\":\"" + ip + "\"}";
-                // The PUT method is built by name; HttpMethod.Put would send the same verb.
-                HttpRequestMessage req = new HttpRequestMessage(new HttpMethod("PUT"), url);
+                HttpRequestMessage req = new HttpRequestMessage(HttpMethod.Put, url);
                 req.Headers.Add("X-Api-Key", apiKey);
                 req.Content = new StringContent(payload, Encoding.UTF8, "application/json");
                 HttpResponseMessage resp = await http.SendAsync(req);
