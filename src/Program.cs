@@ -1,10 +1,5 @@
 using System;
 using System.Windows.Forms;
-using System.Web;
-using System.Web.Script.Serialization;
-using Microsoft.Win32;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Net;
 
 namespace TalnoTec
